@@ -1,0 +1,14 @@
+using System.Threading;
+
+namespace Serwery
+{
+    // Serwery.exe <SQL port> <data file> <API port> <client id> <client secret> <file for the packages received>
+    public static class Program
+    {
+        public static void Main(string[] args)
+        {
+            new SerwerApi(int.Parse(args[2]), args[3], args[4], args[5]);
+            Thread.Sleep(Timeout.Infinite);
+        }
+    }
+}
