@@ -18,18 +18,19 @@ namespace Testy
     public class Testy
     {
         static readonly SerwerApi api = new SerwerApi(18081, "<PROD_CLIENT_ID>", "<PROD_CLIENT_SECRET>") { waznosc = 60 };
+        static readonly SerwerSql sql = new SerwerSql(14331, null);
 
         [Fact]
         public void harmonogram_synchronizacji()
         {
             File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "test_konfiguracja.xml"));
             var konf = new RALSAVEL_UPDATE.RALSAVEL_KONFIGURACJA(Polaczenie.uwork);
-            DateTime teraz = DateTime.Now.AddHours(-1);
-            konf.TELEMETRIA_DATA_SYNCHR = teraz;
+            DateTime ostatnia = DateTime.Now.AddHours(-1);
+            konf.TELEMETRIA_DATA_SYNCHR = ostatnia;
             konf.TELEMETRIA_CZESTOTLIWOSC = 2;
             konf.TELEMETRIA_WIELKOSC_PAKIETOW = 7;
             Synchronizacja.synchronizuj(false, konf);
-            Assert.Equal(teraz, konf.TELEMETRIA_DATA_SYNCHR);
+            Assert.Equal(ostatnia, konf.TELEMETRIA_DATA_SYNCHR);
             Assert.Equal(7, konf.TELEMETRIA_WIELKOSC_PAKIETOW);
             Assert.Null(new UnitOfWork().FindObject<RALSAVEL_UPDATE.RALSAVEL_KONFIGURACJA>(null));
 
@@ -42,7 +43,7 @@ namespace Testy
             Assert.Equal(24, zapisana.TELEMETRIA_CZESTOTLIWOSC);
             Assert.Equal(100, zapisana.TELEMETRIA_WIELKOSC_PAKIETOW);
         }
-    
+
         [Fact]
         public void token_z_pamieci_do_pieciu_minut_przed_koncem()
         {
@@ -75,6 +76,43 @@ namespace Testy
             Assert.Throws<Exception>(() => Wysylka.wyslij(lista, false));
             api.waznosc = 60;
             Assert.Single(api.pakiety);
+        }
+
+        [Fact]
+        public void synchronizacja_wysyla_pakiety_i_czysci_tabele()
+        {
+            var log = new Tabela { kolumny = ("WERSJA_KOMUNIKATU nvarchar,GUID_UZYTKOWNIKA uniqueidentifier,GUID_SESJI_LOGOWANIA uniqueidentifier,DATA_ZDARZENIA datetime,"
+                + "APLIKACJA_WERSJA nvarchar,PRG_KOD int,MODUL_ZRODLOWY_KOD nvarchar,MODUL_DOCELOWY_KOD nvarchar,NAZWA_FUNKCJI nvarchar,KATEGORIA_AKCJI nvarchar").Split(',') };
+            Guid uzytkownik = Guid.NewGuid();
+            for (int i = 0; i < 3; i++)
+            {
+                log.wiersze.Add(new object[] { "1.0", uzytkownik, Guid.NewGuid(), new DateTime(2026, 12, 1, 8, 0, i), "2.4", 3, "KADRY", "PLACE", "f" + i, "Zapis" });
+            }
+            sql.bazy = new Dictionary<string, Dictionary<string, Tabela>>
+            {
+                ["master"] = new Dictionary<string, Tabela> { ["WAPRODBREG"] = new Tabela { kolumny = new[] { "DBNAZWA nvarchar" }, wiersze = { new object[] { "BRAK" }, new object[] { "BEZ_TELEMETRII" }, new object[] { "FIRMA" } } } },
+                ["BEZ_TELEMETRII"] = new Dictionary<string, Tabela>(),
+                ["FIRMA"] = new Dictionary<string, Tabela> { ["WAPRODBSTATE"] = new Tabela { kolumny = new[] { "PRGKOD int" }, wiersze = { new object[] { 1 }, new object[] { 3 }, new object[] { 5 } } }, ["TELEMETRIA_Log"] = log }
+            };
+            string plik_logu = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "telemetria.log");
+            File.Delete(plik_logu);
+            api.pakiety.Clear();
+            api.waznosc = 0;
+            Synchronizacja.synchronizuj(false, new RALSAVEL_UPDATE.RALSAVEL_KONFIGURACJA(Polaczenie.uwork) { TELEMETRIA_WIELKOSC_PAKIETOW = 2 });
+            Assert.Equal(3, log.wiersze.Count);
+            Assert.Contains("Wystąpił błąd podczas przesyłania danych telemetrii z bazy FIRMA!", File.ReadAllText(plik_logu));
+
+            api.waznosc = 60;
+            Synchronizacja.synchronizuj(false, new RALSAVEL_UPDATE.RALSAVEL_KONFIGURACJA(Polaczenie.uwork) { TELEMETRIA_WIELKOSC_PAKIETOW = 2 });
+            Assert.Empty(log.wiersze);
+            Assert.Equal(new[] { 2, 1 }, api.pakiety.Select(en => JArray.Parse(en).Count));
+            Assert.Contains("\"GuidUser\":\"" + uzytkownik + "\",", api.pakiety[0]);
+            Assert.Contains("\"EventDate\":\"2026-12-01T08:00:00\",\"AppVersion\":\"2.4\",\"ProgramCode\":3,\"ProgramCodeExternal\":\"1;5\",\"SourceModuleCode\":\"KADRY\",\"DestinationModuleCode\":\"PLACE\",\"FunctionName\":\"f0\",\"SQLVersion\":\"15.00.2000\",\"OSVersion\":\"\",\"CategoryAction\":\"Zapis\"", api.pakiety[0]);
+            Assert.Contains("\"FunctionName\":\"f2\"", api.pakiety[1]);
+            string wpisy = File.ReadAllText(plik_logu);
+            Assert.Contains("Wysłano dane telemetryczne z bazy FIRMA.", wpisy);
+            Assert.DoesNotContain("BRAK", wpisy);
+            Assert.DoesNotContain("BEZ_TELEMETRII", wpisy);
         }
     }
 }

@@ -1,3 +1,6 @@
+using Newtonsoft.Json;
+using System.Collections.Generic;
+using System.IO;
 using System.Threading;
 
 namespace Serwery
@@ -7,6 +10,7 @@ namespace Serwery
     {
         public static void Main(string[] args)
         {
+            new SerwerSql(int.Parse(args[0]), JsonConvert.DeserializeObject<Dictionary<string, Dictionary<string, Tabela>>>(File.ReadAllText(args[1])));
             new SerwerApi(int.Parse(args[2]), args[3], args[4], args[5]);
             Thread.Sleep(Timeout.Infinite);
         }
