@@ -1,3 +1,5 @@
+// Starts the stand-ins, SQL Server and the token service with the API, until killed:
+// Serwery.exe <SQL port> <data file> <API port> <client id> <client secret> <file for the packages received>
 using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.IO;
@@ -5,7 +7,6 @@ using System.Threading;
 
 namespace Serwery
 {
-    // Serwery.exe <SQL port> <data file> <API port> <client id> <client secret> <file for the packages received>
     public static class Program
     {
         public static void Main(string[] args)
