@@ -14,7 +14,8 @@ cat > $program/lokalne.config <<END
   <add key="api_testowy" value="http://127.0.0.1:18080/api/telemetry/SaveTelemetryLog" />
 </appSettings>
 END
-mono stubs/Serwery/bin/Debug/net48/Serwery.exe 14330 stubs/dane.json 18080 "<PROD_CLIENT_ID>" "<PROD_CLIENT_SECRET>" $program/pakiety.json &
+klient=PROD; [ "$1" = /testowy ] && klient=DEV
+mono stubs/Serwery/bin/Debug/net48/Serwery.exe 14330 stubs/dane.json 18080 "<${klient}_CLIENT_ID>" "<${klient}_CLIENT_SECRET>" $program/pakiety.json &
 trap "kill $!" EXIT
 sleep 2
 mono $program/Telemetria.exe "$@"
