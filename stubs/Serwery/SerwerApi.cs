@@ -37,12 +37,12 @@ namespace Serwery
             {
                 if (kontekst.Request.Url.AbsolutePath == "/api/oauth2/token")
                 {
-                    var formularz = tresc.Split('&').Select(en => en.Split('=')).ToDictionary(en => en[0], en => Uri.UnescapeDataString(en.Last()));
-                    if (autoryzacja == basic && formularz["grant_type"] == "client_credentials")
+                    string[] formularz = tresc.Split('&');
+                    if (autoryzacja == basic && formularz.Contains("grant_type=client_credentials"))
                     {
                         string token = Guid.NewGuid().ToString("N");
                         tokeny[token] = DateTime.Now.AddSeconds(waznosc);
-                        odpowiedz = JsonConvert.SerializeObject(new { access_token = token, token_type = "bearer", expires_in = waznosc, scope = formularz["scope"] });
+                        odpowiedz = JsonConvert.SerializeObject(new { access_token = token, token_type = "bearer", expires_in = waznosc, scope = Uri.UnescapeDataString(formularz.FirstOrDefault(en => en.StartsWith("scope="))?.Substring(6) ?? "") });
                         kontekst.Response.StatusCode = 200;
                     }
                 }
